@@ -337,8 +337,10 @@ namespace TempReportDBWindows
             lock (CacheTableLock)
                 ExecuteSQL("DELETE FROM Cache", new object[] { });
             ExecuteSQL("DELETE FROM Logs", new object[] { });
-            cacheLevel2.Clear();
-            cacheLevel2Pages.Clear();
+            lock (CacheTableLock)
+                cacheLevel2.Clear();
+            lock (PagesTableLock)
+                cacheLevel2Pages.Clear();
         }
 
         public IEnumerable<NodeEvent> getNodeEvents()
@@ -384,26 +386,26 @@ namespace TempReportDBWindows
 
         public string getNodeValue(uint serialNumber, string key)
         {
-            // caching:
-            if (!cacheLevel2.ContainsKey(serialNumber))
-                cacheLevel2[serialNumber] = new Dictionary<string, string>();
-            if (cacheLevel2[serialNumber].ContainsKey(key))
-                return cacheLevel2[serialNumber][key];
-
-            string value = "";
             lock (CacheTableLock)
             {
+                // caching:
+                if (!cacheLevel2.ContainsKey(serialNumber))
+                    cacheLevel2[serialNumber] = new Dictionary<string, string>();
+                if (cacheLevel2[serialNumber].ContainsKey(key))
+                    return cacheLevel2[serialNumber][key];
+
+                string value = "";
                 foreach (var record in
                     SelectSQL("SELECT value FROM Cache WHERE nodeserial == @1 AND name == @2", new object[] { serialNumber, key }, new Type[] { typeof(string) }))
                 {
                     value = (string)record[0];
                 }
+
+                // write in cache
+                cacheLevel2[serialNumber][key] = value;
+
+                return value;
             }
-
-            // write in cache
-            cacheLevel2[serialNumber][key] = value;
-
-            return value;
         }
 
 
@@ -527,9 +529,12 @@ namespace TempReportDBWindows
         public void setNodeValue(uint serialNumber, string key, string value)
         {
             // caching
-            if (!cacheLevel2.ContainsKey(serialNumber))
-                cacheLevel2[serialNumber] = new Dictionary<string, string>();
-            cacheLevel2[serialNumber][key] = value;
+            lock (CacheTableLock)
+            {
+                if (!cacheLevel2.ContainsKey(serialNumber))
+                    cacheLevel2[serialNumber] = new Dictionary<string, string>();
+                cacheLevel2[serialNumber][key] = value;
+            }
 
             // set value
             new Thread(() => { lock (CacheTableLock) { ExecuteSQL("INSERT OR REPLACE INTO Cache (nodeserial, name, value) VALUES (@1, @2, @3)", new object[] { serialNumber, key, value }); } }) { IsBackground = true }.Start();
@@ -549,13 +554,14 @@ namespace TempReportDBWindows
         {
             byte[] value = null;
 
-            if (cacheLevel2Pages != null)
-                if (cacheLevel2Pages.ContainsKey(serialNumber))
-                    if (cacheLevel2Pages[serialNumber] != null)
-                        if (cacheLevel2Pages[serialNumber].ContainsKey(logid))
-                            if (cacheLevel2Pages[serialNumber][logid] != null)
-                                if (cacheLevel2Pages[serialNumber][logid].ContainsKey(pageNumber))
-                                    return cacheLevel2Pages[serialNumber][logid][pageNumber];
+            lock (PagesTableLock)
+                if (cacheLevel2Pages != null)
+                    if (cacheLevel2Pages.ContainsKey(serialNumber))
+                        if (cacheLevel2Pages[serialNumber] != null)
+                            if (cacheLevel2Pages[serialNumber].ContainsKey(logid))
+                                if (cacheLevel2Pages[serialNumber][logid] != null)
+                                    if (cacheLevel2Pages[serialNumber][logid].ContainsKey(pageNumber))
+                                        return cacheLevel2Pages[serialNumber][logid][pageNumber];
 
             lock (PagesTableLock)
             {

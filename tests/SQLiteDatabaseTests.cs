@@ -71,6 +71,17 @@ namespace TempReportDBWindows.Tests
             while (db.getNodeValueNames(301).Count < names.Length && watch.Elapsed.TotalSeconds < 10)
                 Thread.Sleep(50);
             Assert.Equal(names, db.getNodeValueNames(301).OrderBy(name => name));
+
+            // threads setting and reading values of many nodes at once
+            AssertNoneThrowsWhenRunAtOnce(Enumerable.Range(1, 8).Select(thread => (Action)(() =>
+            {
+                for (uint serial = 310000 * (uint)thread; serial < 310000 * (uint)thread + 300; serial++)
+                {
+                    db.setNodeValue(serial, "name", "n" + serial);
+                    Assert.Equal("n" + serial, db.getNodeValue(serial, "name"));
+                    Assert.Equal("", db.getNodeValue(serial + 500, "name"));
+                }
+            })).ToArray());
         }
 
         [Fact]
@@ -120,6 +131,20 @@ namespace TempReportDBWindows.Tests
                 new List<uint> { 502 }, new List<string> { "logA" }, new List<uint> { 1, 2 }, new List<byte[]> { new byte[1] }));
             Assert.Equal("Wrong parameters", error.Message);
             Assert.Empty(db._getLogsPages(502, "logA"));
+
+            // threads reading a page while pages of many nodes are stored
+            var stored = new ManualResetEventSlim();
+            Action read = () =>
+            {
+                while (!stored.IsSet)
+                    Assert.Equal(new byte[] { 2 }, db.getPage(501, "logA", 2));
+            };
+            var serials = Enumerable.Range(510000, 3000).Select(serial => (uint)serial).ToList();
+            AssertNoneThrowsWhenRunAtOnce(() =>
+            {
+                db.setPages(serials, serials.Select(serial => "logA").ToList(), serials.Select(serial => 1u).ToList(), serials.Select(serial => new byte[1]).ToList());
+                stored.Set();
+            }, read, read, read);
         }
 
         [Fact]
@@ -220,6 +245,26 @@ namespace TempReportDBWindows.Tests
             Assert.Equal("test-older", records.Last().OperationID);
             Assert.Equal(new DateTime(2026, 4, 2), records[0].Timestamp);
             Assert.Equal("b", records[0].ExtraData);
+        }
+
+        private static void AssertNoneThrowsWhenRunAtOnce(params Action[] actions)
+        {
+            var errors = new List<Exception>();
+            var threads = actions.Select(action => new Thread(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception error)
+                {
+                    lock (errors)
+                        errors.Add(error);
+                }
+            })).ToList();
+            threads.ForEach(thread => thread.Start());
+            threads.ForEach(thread => thread.Join());
+            Assert.Empty(errors);
         }
     }
 }
