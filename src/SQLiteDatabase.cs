@@ -4,7 +4,6 @@ using System.Linq;
 using System.Diagnostics;
 using TempReport.API;
 using System.Data.SQLite;
-using System.Data.Common;
 using System.Threading;
 
 namespace TempReportDBWindows
@@ -146,44 +145,44 @@ namespace TempReportDBWindows
 
                     lock (PagesTableLock)
                     {
-                        var cmd = (DbCommand)_conn.CreateCommand();
+                        var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS Pages ( nodeserial integer, pagenum INTEGER, logid varchar(14), data BLOB, primary key (nodeserial, pagenum, logid))";
                         cmd.ExecuteNonQuery();
                     }
 
                     lock (CacheTableLock)
                     {
-                        var cmd = (DbCommand)_conn.CreateCommand();
+                        var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS Cache ( nodeserial integer, name text, value text, primary key (nodeserial, name))";
                         cmd.ExecuteNonQuery();
                     }
 
                     {
-                        var cmd = (DbCommand)_conn.CreateCommand();
+                        var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS Logs ( nodeserial integer, logid varchar(14), name text, value text, primary key (nodeserial, logid, name))";
                         cmd.ExecuteNonQuery();
                     }
 
                     {
-                        var cmd = (DbCommand)_conn.CreateCommand();
+                        var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS NodeEvents ( nodeserial integer, eventname text, eventtime datetime default current_timestamp, eventdata text, primary key (nodeserial))";
                         cmd.ExecuteNonQuery();
                     }
 
                     {
-                        var cmd = (DbCommand)_conn.CreateCommand();
+                        var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS GatewaysEx ( mac text, name text, ipaddress text, primary key (mac))";
                         cmd.ExecuteNonQuery();
                     }
 
                     {
-                        var cmd = (DbCommand)_conn.CreateCommand();
+                        var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS ExportValues ( export_system text, nodeserial integer, logid varchar(14), page_number integer, measurements integer, primary key (export_system, nodeserial, logid, page_number))";
                         cmd.ExecuteNonQuery();
                     }
 
                     {
-                        var cmd = (DbCommand)_conn.CreateCommand();
+                        var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS ActionLog ( eventtime datetime default current_timestamp, local_pc text, local_user text, local_domain text, local_mac text, local_ip text, operation_id text, target_device text, extra_data text)";
                         cmd.ExecuteNonQuery();
                     }
