@@ -89,7 +89,7 @@ namespace TempReportDBWindows
                     if (SqlProcessesInProgress == 0)
                         break;
                 }
-                Thread.Sleep(1000/10);
+                Thread.Sleep(100);
             }
             try { _conn.Close(); } catch { }
             _conn = null;
@@ -408,7 +408,7 @@ namespace TempReportDBWindows
         }
 
 
-        public System.Collections.Generic.List<string> getNodeValueNames(uint serialNumber)
+        public List<string> getNodeValueNames(uint serialNumber)
         {
             List<string> list = new List<string>();
             lock (CacheTableLock)
