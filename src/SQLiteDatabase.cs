@@ -464,19 +464,19 @@ namespace TempReportDBWindows
                                 cmd.Parameters.Clear();
 
                                 string value = null;
-                                var value2 = nodedata[name];
-                                if (value2 == null)
+                                var rawValue = nodedata[name];
+                                if (rawValue == null)
                                     value = null;
-                                else if (value2 is string)
-                                    value = value2 as string;
-                                else if (value2 is bool)
-                                    value = ((bool)value2) ? "True" : "False";
-                                else if (value2 is long)
-                                    value = value2.ToString();
-                                else if (value2 is DateTime)
-                                    value = ((DateTime)value2).ToString("ddMMyyyyHHmmss");
-                                else if (value2 is DateTime?)
-                                    value = ((DateTime?)value2).Value.ToString("ddMMyyyyHHmmss");
+                                else if (rawValue is string)
+                                    value = rawValue as string;
+                                else if (rawValue is bool)
+                                    value = ((bool)rawValue) ? "True" : "False";
+                                else if (rawValue is long)
+                                    value = rawValue.ToString();
+                                else if (rawValue is DateTime)
+                                    value = ((DateTime)rawValue).ToString("ddMMyyyyHHmmss");
+                                else if (rawValue is DateTime?)
+                                    value = ((DateTime?)rawValue).Value.ToString("ddMMyyyyHHmmss");
                                 else
                                     throw new Exception("Error #020102062015: Unknown type.");
 
